@@ -1,0 +1,7 @@
+#region eXMLArchiveMode
+public enum eXMLArchiveMode
+{
+    xamWRITE = 0,
+    xamREAD = 1
+}
+#endregion eXMLArchiveMode
