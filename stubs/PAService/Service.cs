@@ -142,7 +142,17 @@ namespace PAService
                 else
                 {
                     string data = "";
-                    rrCode rc = SimpleRequest(Convert.ToUInt32("0" + rid), body, ref data);
+                    rrCode rc;
+                    try
+                    {
+                        rc = SimpleRequest(Convert.ToUInt32("0" + rid), body, ref data);
+                    }
+                    catch (Exception ex)
+                    {
+                        // a payload without the parts that the request needs
+                        rc = rrCode.E_BAD_OR_MISSING_PARAMS;
+                        data = ex.Message;
+                    }
                     answer = $"RC:{(uint)rc}\n{data}";
                 }
             }

@@ -3,6 +3,7 @@ using Xunit;
 
 namespace PAHelper.Tests
 {
+	[Collection("Helper")]
 	public class ConversionTests
 	{
 		[Fact]

@@ -35,13 +35,20 @@ namespace PAHelper.Tests
 			List<string> seen = new List<string>();
 			Thread t = new Thread(() =>
 			{
-				while (answers.Count > 0)
+				try
 				{
-					HttpListenerContext ctx = listener.GetContext();
-					seen.Add(ctx.Request.QueryString["RID"] + ":" + new System.IO.StreamReader(ctx.Request.InputStream, Encoding.Unicode).ReadToEnd());
-					byte[] bytes = Encoding.UTF8.GetBytes(answers.Dequeue());
-					ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-					ctx.Response.Close();
+					while (answers.Count > 0)
+					{
+						HttpListenerContext ctx = listener.GetContext();
+						seen.Add(ctx.Request.QueryString["RID"] + ":" + new System.IO.StreamReader(ctx.Request.InputStream, Encoding.Unicode).ReadToEnd());
+						byte[] bytes = Encoding.UTF8.GetBytes(answers.Dequeue());
+						ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+						ctx.Response.Close();
+					}
+				}
+				catch (HttpListenerException)
+				{
+					// stopped before every answer was asked for
 				}
 			});
 			t.Start();
