@@ -89,19 +89,21 @@ namespace PAService
                 DataExchange[(string)d.Attribute("id")] = d.Value;
         }
 
+        public static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
         // Listens on 127.0.0.1 at the port given, or at a free one for port 0
         public void Start(int port)
         {
-            if (port == 0)
-            {
-                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-            }
-            Port = port;
+            Port = port == 0 ? FreePort() : port;
             m_listener = new HttpListener();
-            m_listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            m_listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
             m_listener.Start();
             new Thread(() =>
             {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using CommandLine.Utility;
@@ -25,10 +24,7 @@ namespace PAHelper.Tests
 		// Answers each RID with the next of the given answers, on a free loopback port, while the action runs
 		private static List<string> WithListener(Queue<string> answers, Action action)
 		{
-			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			int freePort = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
+			int freePort = Service.FreePort();
 			HttpListener listener = new HttpListener();
 			listener.Prefixes.Add($"http://127.0.0.1:{freePort}/");
 			listener.Start();
