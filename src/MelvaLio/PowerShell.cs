@@ -236,6 +236,7 @@ namespace ValbeLia
             {
                 ReqRespDNClient.Request.RecordErrMsg("HandlePowerShellScriptAction",
                     $"Failed to get ScriptDexID Request. [MONID:{monID}; MACHINEID:{machineID}; RETURN CODE:{retCode}; SCRIPT DEXID:{scriptDexID}]");
+                return 0;
             }
             else
             {
@@ -429,6 +430,8 @@ namespace ValbeLia
                             $"dbgPos={dbgPos}{dbgTag}");
                     }
 
+                    if (bError)
+                        bFireAlerts = false; // ignored errors fire no alerts either
                     bError = false; // ignore script erros
                 }
 
@@ -471,7 +474,7 @@ namespace ValbeLia
             //while not very robust, this should parse any commandlets a monitor may have in it's script and create a new script with those modules imported before script execution
             string matchInImport = "IMPORT-MODULE";
             string rxInvalidLine = "#";
-            string[] strArray = script.Split('\r');
+            string[] strArray = script.Split(new string[] { "\r\n", "\r", "\n" }, System.StringSplitOptions.None);
             int nLen = 1;
 
             int dbgPos = 0;
@@ -504,7 +507,7 @@ namespace ValbeLia
                 }
                 else
                 {
-                    newScript = newScript + line;
+                    newScript = newScript + line + "\n";
                 }
             }
 

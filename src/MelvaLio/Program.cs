@@ -181,7 +181,7 @@ namespace ValbeLia
                 startupLog += String.Format("running as {0}, ", me.Name);
 
                 startupLog += String.Format("TS:{0}, ", 
-                    (System.DateTime.Now - dtStartup).Seconds);
+                    (int)(System.DateTime.Now - dtStartup).TotalSeconds);
                 Trace.WriteLine(startupLog);
 
                 // Parse command line arguments
@@ -285,7 +285,7 @@ namespace ValbeLia
                 sessionKeepAliveTimer.Start();
 
                                  
-                startupLog += String.Format("PCL:{0} ", (System.DateTime.Now - dtStartup).Seconds);
+                startupLog += String.Format("PCL:{0} ", (int)(System.DateTime.Now - dtStartup).TotalSeconds);
                 Request.RecordErrMsg("Helper", String.Format("Helper starting up - {0}, ver={1}, log={2}", 
                     okToSendName, 
                     Assembly.GetExecutingAssembly().GetName().Version, startupLog));
@@ -565,9 +565,10 @@ namespace ValbeLia
                             case '\t':
                             case ' ':
                                 {
-                                    if ((bWithinQuotes == false) && (iCurrPos > (iStartPos + 1)))
+                                    if (bWithinQuotes == false)
                                     {
-                                        arrTemp2.Add(tempStr.Substring(iStartPos, iCurrPos - iStartPos));
+                                        if (iCurrPos > iStartPos)  // skip the empty token between two spaces
+                                            arrTemp2.Add(tempStr.Substring(iStartPos, iCurrPos - iStartPos));
                                         iStartPos = iCurrPos + 1; //start after this char                                      
                                     }
                                 }
@@ -583,7 +584,7 @@ namespace ValbeLia
                                 break;
                         }
                     }
-                    if ((iCurrPos == iStringLen) && (iCurrPos > (iStartPos + 1))) //catch a possible last one
+                    if ((iCurrPos == iStringLen) && (iCurrPos > iStartPos)) //catch a possible last one
                     {
                         arrTemp2.Add(tempStr.Substring(iStartPos, iCurrPos - iStartPos));
                     }

@@ -28,7 +28,7 @@ namespace ReqRespDNClient
 			str = str.Replace("\r\n", "\n");
 
 			//Append tabs to all \n's
-			str = str.Replace("\n", string.Format("{0}\n", tabs));
+			str = str.Replace("\n", string.Format("\n{0}", tabs));
 			
 			//Now make it all \r\n
 			str = str.Replace("\n", "\r\n");  // Now put the \r\n back for all newlines
@@ -57,8 +57,8 @@ namespace ReqRespDNClient
 				}
 				
 				sEx += string.Format("MSG: {0}\r\n", ex.Message);
-				sEx += string.Format("SRC: {0}", ex.Source);  //no \r\n due to string seperator found in .Source
-				sEx += string.Format("STACK: {0}", ex.StackTrace);  // no end \r\n on purpose to match src
+				sEx += string.Format("SRC: {0}\r\n", ex.Source);
+				sEx += string.Format("STACK: {0}\r\n", ex.StackTrace);  // the next layer starts on a line of its own
 				Utils.IndentString(ref sEx, i);
 
 				//Add new layer to results

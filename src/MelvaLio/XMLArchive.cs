@@ -250,7 +250,7 @@ namespace ReqRespDNClient
 			else
 			{
 				// Parse Value
-				UInt32 newValue = UInt32.Parse("0" + strVal);
+				UInt32 newValue = strVal.StartsWith('-') ? unchecked((UInt32)Int32.Parse(strVal)) : UInt32.Parse("0" + strVal);  // signed, or the unsigned form
 				val = BitConverter.ToInt32(BitConverter.GetBytes(newValue), 0);
 			}
 			return bFound;
@@ -305,7 +305,7 @@ namespace ReqRespDNClient
 			else
 			{
 				// Parse Value
-				val = Convert.ToInt64("0" + strVal);
+				val = Convert.ToInt64(strVal.StartsWith('-') ? strVal : "0" + strVal);
 			}
 
 			return bFound;

@@ -24,7 +24,7 @@ namespace ValbeLia
                 Request apiRequest = new Request();
 
                 //Send API Request.
-                if (!apiRequest.SendExternalAPIRequest("ACK_ALERT", "&ERRID=" + errID.ToString() + "&ACKALERTS=" + ackAlerts.ToString() + "&ACKBY=" + ackedBy, ref strReturnMsg, false, strModuleName))
+                if (!apiRequest.SendExternalAPIRequest("ACK_ALERT", "&ERRID=" + errID.ToString() + "&ACKALERTS=" + ackAlerts.ToString() + "&ACKBY=" + Uri.EscapeDataString(ackedBy ?? ""), ref strReturnMsg, false, strModuleName))
                 {
                     Request.RecordErrMsg(strModuleName, string.Format("Failed to Acknowledge Alert. [Error ID:{0}; Acknowledge By:{1}]", errID, ackedBy));
                     strReturnMsg += string.Format("Failed to Acknowledge Alert. [Error ID:{0}; Acknowledge By:{1}]", errID, ackedBy);
@@ -32,7 +32,7 @@ namespace ValbeLia
             }
             catch (System.Exception ex)
             {
-                ex.ToString();
+                strReturnMsg += ex.Message;
             }
 
             return strReturnMsg;
@@ -71,7 +71,7 @@ namespace ValbeLia
             }
             catch (System.Exception ex)
             {
-                ex.ToString();
+                aList.Add(ex.Message, null);
             }
 
             return aList;
@@ -108,7 +108,7 @@ namespace ValbeLia
             }
             catch (System.Exception ex)
             {
-                ex.ToString();
+                aList.Add(ex.Message, null);
             }
 
             return aList;
@@ -123,8 +123,6 @@ namespace ValbeLia
         {
             try
             {
-                string id = "";
-
                 //XML load return string.
                 XmlDocument xmlDocAPILog = new XmlDocument();
                 xmlDocAPILog.LoadXml(returnedAPIString);
@@ -135,6 +133,7 @@ namespace ValbeLia
                 //Cycle through each element.
                 for (int a = 0; a < nodelistSearchItem.Count; a++)
                 {
+                    string id = "";
                     Hashtable attrList = new Hashtable();
 
                     //Loop through attributes.
@@ -158,7 +157,7 @@ namespace ValbeLia
             }
             catch (System.Exception ex)
             {
-                ex.ToString();
+                mainList.Add(ex.Message, null);
             }
         }
 

@@ -614,10 +614,9 @@ namespace ReqRespDNClient
 
         public static bool ValidateServerCertificate(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
         {
-            // Using AMS Fiddler, which does MITM for SSL traffic, we get the follow SSL policy errors returned by this callback
+            // A name mismatch or an untrusted chain (as a MITM proxy such as AMS Fiddler presents) is an error like any other
 
-            if (SslPolicyErrors.None == (sslPolicyErrors & ~(SslPolicyErrors.RemoteCertificateNameMismatch |
-                                                           SslPolicyErrors.RemoteCertificateChainErrors)))
+            if (SslPolicyErrors.None == sslPolicyErrors)
             {
                 // No errors.
                 return true;
@@ -629,10 +628,9 @@ namespace ReqRespDNClient
 
         private static bool ValidateServerCertificate2(HttpRequestMessage requestMessage, System.Security.Cryptography.X509Certificates.X509Certificate2 certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslErrors)
         {
-            // Using AMS Fiddler, which does MITM for SSL traffic, we get the follow SSL policy errors returned by this callback
+            // A name mismatch or an untrusted chain (as a MITM proxy such as AMS Fiddler presents) is an error like any other
 
-            if (SslPolicyErrors.None == (sslErrors & ~(SslPolicyErrors.RemoteCertificateNameMismatch |
-                                               SslPolicyErrors.RemoteCertificateChainErrors)))
+            if (SslPolicyErrors.None == sslErrors)
             {
                  // No errors.
                 return true;
@@ -692,14 +690,21 @@ namespace ReqRespDNClient
                 {
                     m.WaitOne();  // Block until we can successfully write to log -- important for multi process/thread access to same file
                 }
-                using (StreamWriter sw = File.AppendText(sLogFilePath))
+                try
                 {
-                    sw.WriteLine(s);
-                    sw.Flush();
+                    using (StreamWriter sw = File.AppendText(sLogFilePath))
+                    {
+                        sw.WriteLine(s);
+                        sw.Flush();
+                    }
                 }
-                if (null != m)
+                finally
                 {
-                    m.ReleaseMutex();  // Next thread or process can write now
+                    if (null != m)
+                    {
+                        m.ReleaseMutex();  // Next thread or process can write now
+                        m.Dispose();
+                    }
                 }
             }
             catch (Exception err)
@@ -872,12 +877,12 @@ namespace ReqRespDNClient
                                             }
                                         }
                                     }
+                                    fi.Delete();  // only once the tail is safe in the temp file
                                 }
                                 catch (Exception err)
                                 {
                                 }
 
-                                fi.Delete();
                                 try
                                 {
                                     FileInfo fi2 = new FileInfo(sLogFilePath + ".tmp");
@@ -1007,10 +1012,10 @@ namespace ReqRespDNClient
                     {
                         try
                         {
-                            var specificProtocolKey = key.OpenSubKey(name, false);
+                            using var specificProtocolKey = key.OpenSubKey(name, false);
                             if (null != specificProtocolKey)
                             {
-                                var savedClientKeyToOpen = specificProtocolKey.OpenSubKey("Client", false);
+                                using var savedClientKeyToOpen = specificProtocolKey.OpenSubKey("Client", false);
                                 if (null != savedClientKeyToOpen)
                                 {
                                     var val = savedClientKeyToOpen.GetValue("Enabled");

@@ -36,6 +36,11 @@ namespace PAHelper.Tests
 		{
 			new APICalls().ackAlert(77, 1, "tester");
 			Assert.Contains(m_service.Requests, r => r.Name == "ACK_ALERT" && r.Payload.Contains("ERRID=77") && r.Payload.Contains("ACKBY=tester"));
+			// a name with the query's own characters arrives as it is, and adds no parameter
+			new APICalls().ackAlert(78, 1, "ops & dev=1");
+			System.Collections.Specialized.NameValueCollection query = System.Web.HttpUtility.ParseQueryString(m_service.Requests.FindLast(r => r.Name == "ACK_ALERT").Payload);
+			Assert.Equal("ops & dev=1", query["ACKBY"]);
+			Assert.Null(query[" dev"]);
 
 			Hashtable failed = m_mon.GetMonitorList(999);
 			Assert.Single(failed);

@@ -45,6 +45,9 @@ namespace PAHelper.Tests
 			Assert.Equal(PSMonScriptObj.MonitorStatusCodes.msOK, m_mon.GetMonitorStatus("web01", "Ping", 1));
 			// unknown monitor: the status stays unknown
 			Assert.Equal(PSMonScriptObj.MonitorStatusCodes.msUNKNOWN, m_mon.GetMonitorStatus("web01", "Nope", 1));
+			// and so when the answer holds no status
+			RequestTests.WithListener(new System.Collections.Generic.Queue<string>(new[] { "RC:0\n" }),
+				() => Assert.Equal(PSMonScriptObj.MonitorStatusCodes.msUNKNOWN, m_mon.GetMonitorStatus("web01", "Ping", 1)));
 		}
 
 		[Fact]

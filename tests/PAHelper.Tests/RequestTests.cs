@@ -1,6 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using CommandLine.Utility;
@@ -22,7 +27,7 @@ namespace PAHelper.Tests
 		}
 
 		// Answers each RID with the next of the given answers, on a free loopback port, while the action runs
-		private static List<string> WithListener(Queue<string> answers, Action action)
+		internal static List<string> WithListener(Queue<string> answers, Action action)
 		{
 			int freePort = Service.FreePort();
 			HttpListener listener = new HttpListener();
@@ -98,6 +103,49 @@ namespace PAHelper.Tests
 			// an answer without RC: fails
 			Assert.False(bUnrecognized);
 			Assert.Equal("Error - Unrecognized Response", unrecognized);
+		}
+
+		[Fact]
+		public void AServerWithAnUntrustedCertificateIsRefused()
+		{
+			using RSA key = RSA.Create(2048);
+			CertificateRequest certReq = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+			using X509Certificate2 cert = X509CertificateLoader.LoadPkcs12(certReq.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)).Export(X509ContentType.Pfx), null);
+			TcpListener tcp = new TcpListener(IPAddress.Loopback, 0);
+			tcp.Start();
+			// a self-signed server that would answer RC:0 to a client that took its certificate
+			new Thread(() =>
+			{
+				try
+				{
+					using TcpClient client = tcp.AcceptTcpClient();
+					using SslStream ssl = new SslStream(client.GetStream());
+					ssl.AuthenticateAsServer(cert);
+					StreamReader reader = new StreamReader(ssl);
+					while (reader.ReadLine() is string line && line.Length > 0)
+					{
+					}
+					ssl.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 5\r\nConnection: close\r\n\r\nRC:0\n"));
+				}
+				catch (Exception)
+				{
+					// the client refused the certificate
+				}
+			}) { IsBackground = true }.Start();
+			string host = Request.sHostServer;
+			ushort port = Request.sPort;
+			Request.sHostServer = "https://127.0.0.1";
+			Request.sPort = (ushort)((IPEndPoint)tcp.LocalEndpoint).Port;
+			try
+			{
+				Assert.False(Send(6, "", out _, out _));
+			}
+			finally
+			{
+				Request.sHostServer = host;
+				Request.sPort = port;
+				tcp.Stop();
+			}
 		}
 
 		[Fact]

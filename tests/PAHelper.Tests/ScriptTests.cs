@@ -121,6 +121,7 @@ namespace PAHelper.Tests
 			Assert.Contains("boom", Str(terminating, "DESC"));
 
 			XMLArchive ignored = RunMonitor(HelperFixture.MonitorArchive("$Mon.IgnoreScriptErrors = $true; Write-Error 'disk gone'"));
+			Assert.Equal(0, Int(ignored, "FIRE"));
 			Assert.Equal(0, Int(ignored, "ERR"));
 		}
 
@@ -152,6 +153,8 @@ namespace PAHelper.Tests
 			string script = "Import-Module NoSuchModule\r\n$Mon.Details = 'ran'\r\n";
 			// the commented-out line does not run; the module is handed to the runspace instead
 			Assert.Equal("ran", Str(RunMonitor(HelperFixture.MonitorArchive(script)), "DESC"));
+			// and so with LF line ends
+			Assert.Equal("ran", Str(RunMonitor(HelperFixture.MonitorArchive(script.Replace("\r\n", "\n"))), "DESC"));
 			// with -IMPORTMODULE=0 the script runs as it is
 			Assert.Contains("The specified module 'NoSuchModule' was not loaded", Str(RunMonitor(HelperFixture.MonitorArchive(script), "-IMPORTMODULE=0"), "DESC"));
 		}

@@ -23,6 +23,8 @@ namespace PAHelper.Tests
 			// the service writes a negative int in its unsigned form
 			w.WriteToArchive("NI", "4294967254", "int");
 			w.WriteToArchive("L", 9000000000L);
+			w.WriteToArchive("NI2", -42);
+			w.WriteToArchive("NL", -9000000000L);
 			w.WriteToArchive("F", 2.5);
 			w.WriteToArchive("S", "text");
 			w.WriteToArchive("W", "7", "WORD");
@@ -32,13 +34,15 @@ namespace PAHelper.Tests
 			w.WriteToArchive("U", new uint[] { 5, 6 });
 
 			XMLArchive r = Reader(w);
-			uint d = 0; int i = 0, ni = 0; long l = 0; double f = 0; string s = ""; ushort word = 0; bool b = false;
+			uint d = 0; int i = 0, ni = 0, ni2 = 0; long l = 0, nl = 0; double f = 0; string s = ""; ushort word = 0; bool b = false;
 			eMonitorStatus m = eMonitorStatus.msUNKNOWN;
 			List<string> a = new List<string>();
 			Assert.True(r.ReadFromArchive("D", ref d, 0));
 			Assert.True(r.ReadFromArchive("I", ref i, 0));
 			Assert.True(r.ReadFromArchive("NI", ref ni, 0));
 			Assert.True(r.ReadFromArchive("L", ref l, 0));
+			Assert.True(r.ReadFromArchive("NI2", ref ni2, 0));
+			Assert.True(r.ReadFromArchive("NL", ref nl, 0));
 			Assert.True(r.ReadFromArchive("F", ref f, 0));
 			Assert.True(r.ReadFromArchive("S", ref s, ""));
 			Assert.True(r.ReadFromArchive("W", ref word, 0));
@@ -57,6 +61,8 @@ namespace PAHelper.Tests
 			Assert.Equal(42, i);
 			Assert.Equal(-42, ni);
 			Assert.Equal(9000000000L, l);
+			Assert.Equal(-42, ni2);
+			Assert.Equal(-9000000000L, nl);
 			Assert.Equal(2.5, f);
 			Assert.Equal("text", s);
 			Assert.Equal(7, word);

@@ -32,5 +32,12 @@ namespace ValbeLia.MMF
         public override long Seek(long offset, SeekOrigin origin) => m_view.Seek(offset, origin);
         public override void SetLength(long value) => m_view.SetLength(value);
         public override void Write(byte[] buffer, int offset, int count) => m_view.Write(buffer, offset, count);
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                m_view.Dispose();
+            base.Dispose(disposing);
+        }
     }
 }

@@ -592,8 +592,11 @@ namespace ValbeLia
                 string startTag = "<STAT>";
                 string endTag = "</STAT>";
                 string strVal = "";
-                strVal = sData.Substring((sData.IndexOf(startTag) + startTag.Length));
-                stat = (MonitorStatusCodes)Convert.ToUInt16("0" + strVal.Substring(0, strVal.IndexOf(endTag)));
+                if (-1 != sData.IndexOf(startTag) && -1 != sData.IndexOf(endTag))  // without a status the status stays unknown
+                {
+                    strVal = sData.Substring((sData.IndexOf(startTag) + startTag.Length));
+                    stat = (MonitorStatusCodes)Convert.ToUInt16("0" + strVal.Substring(0, strVal.IndexOf(endTag)));
+                }
             }
             return stat;
         }
@@ -635,7 +638,7 @@ namespace ValbeLia
             }
             catch (Exception ex)
             {
-                ex.ToString();
+                monList.Add(ex.Message, null);
             }
             return monList;
         }
@@ -658,7 +661,7 @@ namespace ValbeLia
             }
             catch (Exception ex)
             {
-                ex.ToString();
+                monList.Add(ex.Message, null);
             }
             return monList;
         }
