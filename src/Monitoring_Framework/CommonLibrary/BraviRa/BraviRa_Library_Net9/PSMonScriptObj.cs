@@ -592,9 +592,10 @@ namespace ValbeLia
                 string startTag = "<STAT>";
                 string endTag = "</STAT>";
                 string strVal = "";
-                if (-1 != sData.IndexOf(startTag) && -1 != sData.IndexOf(endTag))  // without a status the status stays unknown
+                int statPos = sData.IndexOf(startTag);
+                if (-1 != statPos && -1 != sData.IndexOf(endTag, statPos))  // without a status the status stays unknown
                 {
-                    strVal = sData.Substring((sData.IndexOf(startTag) + startTag.Length));
+                    strVal = sData.Substring((statPos + startTag.Length));
                     stat = (MonitorStatusCodes)Convert.ToUInt16("0" + strVal.Substring(0, strVal.IndexOf(endTag)));
                 }
             }
