@@ -205,7 +205,7 @@ namespace ReqRespDNClient
                         // Cache-Control: no-cache, no-store
                         httpClientSingletonToCentralSvc.DefaultRequestHeaders.Add("Cache-Control", "no-cache, no-store");
 
-                        httpClientSingletonToCentralSvc.Timeout = new TimeSpan(0, 0, (int)RID_CLIENT_LOGIN);  // Typical authentications take about 15 seconds, so give more than enough time.
+                        httpClientSingletonToCentralSvc.Timeout = new TimeSpan(0, 0, 30);  // Typical authentications take about 15 seconds, so give more than enough time.
                     }
 
                     if (false == bSetSessionIDInCentralClient && null != sessionIDToCentralServerForExternalAPIUsage && sessionIDToCentralServerForExternalAPIUsage.Length > 0)
@@ -233,7 +233,7 @@ namespace ReqRespDNClient
                         // Cache-Control: no-cache, no-store
                         httpClientSingletonToLocalSvc.DefaultRequestHeaders.Add("Cache-Control", "no-cache, no-store");
 
-                        httpClientSingletonToLocalSvc.Timeout = new TimeSpan(0, 0, (int)RID_CLIENT_LOGIN);  // Typical authentications take about 15 seconds, so give more than enough time.
+                        httpClientSingletonToLocalSvc.Timeout = new TimeSpan(0, 0, 30);  // Typical authentications take about 15 seconds, so give more than enough time.
                     }
 
                     if (false == bSetSessionIDInLocalClient && null != sessionIDToLocalService && sessionIDToLocalService.Length > 0)
@@ -512,7 +512,7 @@ namespace ReqRespDNClient
                                     {
                                         asyncIDTagBegin = asyncIDTagBegin + 12;
                                         string previousAsyncReqID = returnedData.Substring(asyncIDTagBegin, asyncIDTagEnd - asyncIDTagBegin);
-                                        SendRequest((RID)RID_GET_LONG_RUNNING_TXN_RESULT, "<ASYNCREQID>" + previousAsyncReqID + "</ASYNCREQID>", ref returnedData, ref retCode, true, caller);
+                                        SendRequest(RID_GET_LONG_RUNNING_TXN_RESULT, "<ASYNCREQID>" + previousAsyncReqID + "</ASYNCREQID>", ref returnedData, ref retCode, true, caller);
                                     }
                                 } while (rrCode.E_LONG_RUNNING_TXN == retCode);
                             }
@@ -526,7 +526,7 @@ namespace ReqRespDNClient
 
                             // If this was a client login request, then start saving the returned session ID and using it for subsequent requests.
 
-                            if ((uint)rrCode.S_SUCCESS == (uint)retCode)
+                            if (rrCode.S_SUCCESS == retCode)
                             {
                                 if (RID_CLIENT_LOGIN == requestID)
                                 {
@@ -1021,7 +1021,7 @@ namespace ReqRespDNClient
                                     var val = savedClientKeyToOpen.GetValue("Enabled");
                                     if (null != val)
                                     {
-                                        if (0 != Convert.ToInt32("0" + ((val != null) ? val.ToString() : null)))
+                                        if (0 != Convert.ToInt32("0" + val.ToString()))
                                         {
                                             retVal.Add(name);
                                         }
