@@ -149,9 +149,7 @@ namespace ReqRespDNClient
 		public void WriteToArchive(string name, double val)
 		{
 			string buf = "";
-			string n = val.ToString();
-			var s = n.Replace(',', '.');
-			BuildValueFromPieces(ref buf, name, "double", s);
+			BuildValueFromPieces(ref buf, name, "double", val.ToString().Replace(',', '.'));
 			AppendElement(buf);
 		}
 
@@ -187,8 +185,7 @@ namespace ReqRespDNClient
 		{
 			using (new XMLStartElement(this, $"Obj-{name}"))
 			{
-				int elemCount = val.Count;
-				WriteToArchive($"{name}_count", elemCount);
+				WriteToArchive($"{name}_count", val.Count);
 
 				foreach (string key in val.Keys)
 				{
@@ -415,8 +412,7 @@ namespace ReqRespDNClient
 				startIndex = startOverride;
 			}
 
-			int foundIndex = -1;
-			foundIndex = m_xml.ToString().IndexOf(searchString, startIndex);
+			int foundIndex = m_xml.ToString().IndexOf(searchString, startIndex);
 			if (-1 == foundIndex)
 			{
 				Request.RecordErrMsg("XMLArchive.Find", $"Element {searchString} not found from index {startIndex} within '{m_xml.ToString()}'");

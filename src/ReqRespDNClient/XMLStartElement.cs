@@ -39,7 +39,7 @@ namespace ReqRespDNClient
 			}
 			else
 			{
-				m_pArch.SetParseLocation((int)m_elemInfo.Key);
+				m_pArch.SetParseLocation(m_elemInfo.Key);
 			}
 		}
 

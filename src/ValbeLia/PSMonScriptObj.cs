@@ -452,7 +452,7 @@ namespace ValbeLia
             {
                 ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Setting Status for Monitor. [MONID:{monitorID}; STATUS:{Convert.ToInt16(monStatus)}; DATA:{sData}]");
             }
-            if (!m_dcHandler.SendRequest((uint)RID_SET_MONITOR_STATUS, $"<MID>{monitorID}</MID><STAT>{Convert.ToInt16(monStatus)}</STAT><DESC>{statusText}</DESC><CALLER>{m_monTitle}</CALLER><CALLERID>{m_monID}</CALLERID>", ref sData, ref iReturnCode, true, "PSMonScriptObj"))
+            if (!m_dcHandler.SendRequest(RID_SET_MONITOR_STATUS, $"<MID>{monitorID}</MID><STAT>{Convert.ToInt16(monStatus)}</STAT><DESC>{statusText}</DESC><CALLER>{m_monTitle}</CALLER><CALLERID>{m_monID}</CALLERID>", ref sData, ref iReturnCode, true, "PSMonScriptObj"))
             {
                 ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Failed to Set Status for Monitor. [MONID:{monitorID}; STATUS:{Convert.ToInt16(monStatus)}; STATUSTEXT:{statusText}; RETURN CODE:{iReturnCode}; DATA:{sData}]");
             }

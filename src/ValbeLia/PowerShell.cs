@@ -412,8 +412,8 @@ namespace ValbeLia
 
                 if (!bError)
                 {
-                    bFireAlerts = Convert.ToBoolean(newMon.FireActions);
-                    description = Convert.ToString(newMon.Details);
+                    bFireAlerts = newMon.FireActions;
+                    description = newMon.Details;
                     multiResults = newMon.multiResults;
                     monitorStatus = newMon.alertState; // Mod 10/08/2024 #11308 Parse alertState from serverMonitorScriptObj
                 }
@@ -421,7 +421,7 @@ namespace ValbeLia
                 // Mod 9/26/2023 #10585 - Alert Options: Scripts have a selection to ignore errors
                 // If there are errors, fire alerts anyway, unless the Monitor script object allows those specific errors to be ignored
 
-                if (Convert.ToBoolean(newMon.IgnoreScriptErrors) == true)
+                if (newMon.IgnoreScriptErrors == true)
                 {
                     dbgPos = 17;
                     if (bDebugging)
@@ -444,7 +444,7 @@ namespace ValbeLia
             }
             catch (Exception exx)
             {
-                if (Convert.ToBoolean(newMon.IgnoreScriptErrors) == true)
+                if (newMon.IgnoreScriptErrors == true)
                 {
                     dbgPos = 19;
                     if (bDebugging)
@@ -610,7 +610,7 @@ namespace ValbeLia
                     if (bDebugging)
                     { ReqRespDNClient.Request.RecordErrMsg("RunPowerShellScriptAction", $"dbgPos={dbgPos}{dbgTag}"); }
 
-                    errMsg = Convert.ToString(newAct.Details);
+                    errMsg = newAct.Details;
                 }
 
                 dbgPos = 17;

@@ -278,9 +278,8 @@ namespace ValbeLia
                 }
             }
 
-            var tag = "PowerShellLoader";
             Request.RecordErrMsg(
-                tag,
+                "PowerShellLoader",
                 $"Found {installations.Count} PowerShell installation(s): {string.Join(", ", installations.Select(i => i.Version))}");
             return installations;
         }

@@ -559,7 +559,7 @@ namespace ValbeLia
 
                     for (iCurrPos = 0; iCurrPos != iStringLen; ++iCurrPos)
                     {
-                        char cCurrChar = (char)tempStr[iCurrPos];
+                        char cCurrChar = tempStr[iCurrPos];
                         switch (cCurrChar)
                         {
                             case '\t':
