@@ -312,18 +312,18 @@ namespace ReqRespDNClient
                 }
                 try
                 {
-                    string webContent = string.Format("{0}:{1}?API={2}", externalAPIHost, externalAPIPort, apiFunction);
+                    string urlStr = string.Format("{0}:{1}?API={2}", externalAPIHost, externalAPIPort, apiFunction);
                     if (parameters.Length > 0)
                     {
                         if ('&' != parameters[0])
                         {
-                            webContent += "&";
+                            urlStr += "&";
                         }
-                        webContent += parameters;
+                        urlStr += parameters;
                     }
                     Uri url = new Uri(string.Format("{0}:{1}", externalAPIHost, externalAPIPort));
 
-                    HttpRequestMessage httpReq = new HttpRequestMessage(HttpMethod.Get, webContent);
+                    HttpRequestMessage httpReq = new HttpRequestMessage(HttpMethod.Get, urlStr);
                     HttpResponseMessage resp = SendHTTPRequest(httpReq, caller, true);
 
                     returnedData = resp.Content.ReadAsStringAsync().Result;

@@ -218,11 +218,11 @@ namespace ValbeLia
             uint monID = Convert.ToUInt32("0" + cmdLine["MONID"]);
             uint machineID = Convert.ToUInt32("0" + cmdLine["MACHINEID"]);
 
-            string xmlResult;
+            string script;
             string xmlNewAct;
 
             ReqRespDNClient.Request scriptRequest = new ReqRespDNClient.Request();
-            xmlResult = "";
+            script = "";
             ReqRespDNClient.Request.rrCode retCode = ReqRespDNClient.Request.rrCode.S_SUCCESS;
             if (bDebugging)
             {
@@ -232,7 +232,7 @@ namespace ValbeLia
             if (!scriptRequest.SendRequest(
                 RID_DATA_EXCHANGE_GET,
                 string.Format("<DEXID>{0}</DEXID>", scriptDexID),
-                ref xmlResult, ref retCode, true, "HandlePowerShellScriptAction"))
+                ref script, ref retCode, true, "HandlePowerShellScriptAction"))
             {
                 ReqRespDNClient.Request.RecordErrMsg("HandlePowerShellScriptAction",
                     $"Failed to get ScriptDexID Request. [MONID:{monID}; MACHINEID:{machineID}; RETURN CODE:{retCode}; SCRIPT DEXID:{scriptDexID}]");
@@ -279,12 +279,12 @@ namespace ValbeLia
                     domain,
                     password))
                 {
-                    RunPowerShellScriptAction(context, newAct, xmlResult, enableImportModule);
+                    RunPowerShellScriptAction(context, newAct, script, enableImportModule);
                 }
             }
             else
             {
-                RunPowerShellScriptAction(context, newAct, xmlResult, enableImportModule);
+                RunPowerShellScriptAction(context, newAct, script, enableImportModule);
             }
 
             return 0;

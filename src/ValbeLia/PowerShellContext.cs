@@ -158,10 +158,10 @@ namespace ValbeLia
                 dynamic errorRecord = _psObjectType.GetProperty("BaseObject")!.GetValue(item);
                 if (errorRecord != null && errorRecord.GetType() == _errorRecordType)
                 {
-                    dynamic targetObject = _errorRecordType.GetProperty("ErrorDetails")!.GetValue(errorRecord);
-                    if (targetObject != null)
+                    dynamic errorDetails = _errorRecordType.GetProperty("ErrorDetails")!.GetValue(errorRecord);
+                    if (errorDetails != null)
                     {
-                        string? msg = targetObject.GetType().GetProperty("Message")?.GetValue(targetObject) as string;
+                        string? msg = errorDetails.GetType().GetProperty("Message")?.GetValue(errorDetails) as string;
                         if (!string.IsNullOrEmpty(msg)) errAggregated.AppendLine(msg);
                     }
 
@@ -172,8 +172,8 @@ namespace ValbeLia
                         if (invocMyCommand != null)
                         {
                             string? invocMyCmdName = invocMyCommand.GetType().GetProperty("Name")?.GetValue(invocMyCommand) as string;
-                            dynamic errMsg = _errorRecordType.GetProperty("Exception")!.GetValue(errorRecord);
-                            string exceptionMessage = errMsg?.Message ?? "null exception";
+                            dynamic exception = _errorRecordType.GetProperty("Exception")!.GetValue(errorRecord);
+                            string exceptionMessage = exception?.Message ?? "null exception";
                             errAggregated.AppendLine($"{invocMyCmdName} : {exceptionMessage}");
                         }
                         string? positionMessage = _invocationInfoType.GetProperty("PositionMessage")?.GetValue(invocInfo) as string;

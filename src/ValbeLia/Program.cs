@@ -544,22 +544,22 @@ namespace ValbeLia
                     // split this request at the first | because this preserves the "-" characters in the encoded base 64 string
                     int iSplitPos = command.IndexOf('|');
 
-                    string[] arrTemp = new string[2];
-                    arrTemp[0] = command.Substring(0, iSplitPos);
-                    arrTemp[1] = command.Substring(iSplitPos + 1, command.Length - (iSplitPos + 1));
+                    string[] arrCmdParts = new string[2];
+                    arrCmdParts[0] = command.Substring(0, iSplitPos);
+                    arrCmdParts[1] = command.Substring(iSplitPos + 1, command.Length - (iSplitPos + 1));
 
 
-                    List<string> arrTemp2 = new List<string>();
+                    List<string> arrParams = new List<string>();
 
                     // split the 2nd half by spaces - this makes command line parsing easier.  Quotes are still handled
-                    string tempStr = arrTemp[1];
+                    string paramStr = arrCmdParts[1];
                     int iCurrPos = 0, iStartPos = 0;
-                    int iStringLen = tempStr.Length;
+                    int iStringLen = paramStr.Length;
                     bool bWithinQuotes = false;
 
                     for (iCurrPos = 0; iCurrPos != iStringLen; ++iCurrPos)
                     {
-                        char cCurrChar = tempStr[iCurrPos];
+                        char cCurrChar = paramStr[iCurrPos];
                         switch (cCurrChar)
                         {
                             case '\t':
@@ -568,7 +568,7 @@ namespace ValbeLia
                                     if (bWithinQuotes == false)
                                     {
                                         if (iCurrPos > iStartPos)  // skip the empty token between two spaces
-                                            arrTemp2.Add(tempStr.Substring(iStartPos, iCurrPos - iStartPos));
+                                            arrParams.Add(paramStr.Substring(iStartPos, iCurrPos - iStartPos));
                                         iStartPos = iCurrPos + 1; //start after this char                                      
                                     }
                                 }
@@ -586,19 +586,19 @@ namespace ValbeLia
                     }
                     if ((iCurrPos == iStringLen) && (iCurrPos > iStartPos)) //catch a possible last one
                     {
-                        arrTemp2.Add(tempStr.Substring(iStartPos, iCurrPos - iStartPos));
+                        arrParams.Add(paramStr.Substring(iStartPos, iCurrPos - iStartPos));
                     }
 
 
-                    Arguments CommandLineWithinCmd = new Arguments((arrTemp2.ToArray()));
+                    Arguments CommandLineWithinCmd = new Arguments(arrParams.ToArray());
 
                     Request.RecordErrMsg("Helper.ProcessReq Start", String.Format("{0}, retKey:{1}",
-                        arrTemp[0], makeRequest.returnCodeKey));
+                        arrCmdParts[0], makeRequest.returnCodeKey));
 
                     uint uMMFWriteRetVal = 0;
 
                     // we could do this dynamically with reflection, but this is more secure via code-gen for native compilation
-                    switch (arrTemp[0])
+                    switch (arrCmdParts[0])
                     {
                         case "GET_SUPPORTED_POWERSHELL_VERS":
                             uMMFWriteRetVal = PowerShell.HandleGetSupportedPowershellVersions(CommandLineWithinCmd, bDebugging);
@@ -622,7 +622,7 @@ namespace ValbeLia
 
                         default:
                             Request.RecordErrMsg("PAHelper:ProcessReq",
-                                String.Format("Unrecognized command: {0} from string {1}", arrTemp[0], command));
+                                String.Format("Unrecognized command: {0} from string {1}", arrCmdParts[0], command));
                             uMMFWriteRetVal = 0xFFFFFFFC; // E_UNEXPECTED
                             break;
                     }
@@ -646,7 +646,7 @@ namespace ValbeLia
 
 
                     Request.RecordErrMsg("Helper.ProcessReq Finished", String.Format("{0}, retKey:{1}, retVal:{2}, time:{3}ms, cpu:{4}%",
-                        arrTemp[0], makeRequest.returnCodeKey, uMMFWriteRetVal, stopwatch.ElapsedMilliseconds, processLoad.ToString("F1")));
+                        arrCmdParts[0], makeRequest.returnCodeKey, uMMFWriteRetVal, stopwatch.ElapsedMilliseconds, processLoad.ToString("F1")));
 
                 }
                 catch (Exception ex)
