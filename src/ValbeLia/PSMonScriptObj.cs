@@ -90,7 +90,7 @@ namespace ValbeLia
             string sDomain = "";
             string sPass = "";
 
-            ReqRespDNClient.Request m_dcHandler = new ReqRespDNClient.Request();
+            ReqRespDNClient.Request dcHandler = new ReqRespDNClient.Request();
             ReqRespDNClient.Request.rrCode iReturnCode = ReqRespDNClient.Request.rrCode.S_SUCCESS;
             if (bDebugging)
             {
@@ -99,7 +99,7 @@ namespace ValbeLia
             string sData = "";
 
             // Request the username and password from Service
-            if (!m_dcHandler.SendRequest(RID_GET_CREDENTIALS_OBJ_FOR_SCRIPT,
+            if (!dcHandler.SendRequest(RID_GET_CREDENTIALS_OBJ_FOR_SCRIPT,
                 $"<KEY>{serverNameOrKey}</KEY><CTYPE>{ct.ToString()}</CTYPE>",
                 ref sData, ref iReturnCode, true, "PSMonScriptObj"))
             {
@@ -156,7 +156,7 @@ namespace ValbeLia
             username = "";
             domainOrInformation = "";
             password = "";
-            ReqRespDNClient.Request m_dcHandler = new ReqRespDNClient.Request();
+            ReqRespDNClient.Request dcHandler = new ReqRespDNClient.Request();
             ReqRespDNClient.Request.rrCode iReturnCode = ReqRespDNClient.Request.rrCode.S_SUCCESS;
             if (bDebugging)
             {
@@ -165,7 +165,7 @@ namespace ValbeLia
             string sData = "";
 
             // Request the username and password from Service
-            if (!m_dcHandler.SendRequest(RID_GET_CREDENTIALS_FOR_SCRIPT,
+            if (!dcHandler.SendRequest(RID_GET_CREDENTIALS_FOR_SCRIPT,
                 $"<KEY>{serverNameOrKey}</KEY><CTYPE>{ct.ToString()}</CTYPE>",
                 ref sData, ref iReturnCode, true, "PSMonScriptObj"))
             {
@@ -220,20 +220,20 @@ namespace ValbeLia
             arch.ReadFromArchive("VARCOUNT", ref iVarCount, 0);
             for (uint i = 0; i < iVarCount; i++)
             {
-                string sXXX = "";
-                arch.ReadFromArchive($"VAR{i}", ref sXXX, "");
+                string sVar = "";
+                arch.ReadFromArchive($"VAR{i}", ref sVar, "");
                 switch (i)
                 {
-                    case 0: Var0 = sXXX; break;
-                    case 1: Var1 = sXXX; break;
-                    case 2: Var2 = sXXX; break;
-                    case 3: Var3 = sXXX; break;
-                    case 4: Var4 = sXXX; break;
-                    case 5: Var5 = sXXX; break;
-                    case 6: Var6 = sXXX; break;
-                    case 7: Var7 = sXXX; break;
-                    case 8: Var8 = sXXX; break;
-                    case 9: Var9 = sXXX; break;
+                    case 0: Var0 = sVar; break;
+                    case 1: Var1 = sVar; break;
+                    case 2: Var2 = sVar; break;
+                    case 3: Var3 = sVar; break;
+                    case 4: Var4 = sVar; break;
+                    case 5: Var5 = sVar; break;
+                    case 6: Var6 = sVar; break;
+                    case 7: Var7 = sVar; break;
+                    case 8: Var8 = sVar; break;
+                    case 9: Var9 = sVar; break;
                 }
             }
             arch.ReadFromArchive("ALIAS", ref m_alias, "");
@@ -349,13 +349,13 @@ namespace ValbeLia
         public UInt32 GetStatID(string name, int unit = 0)
         {
             string sResult = "0";
-            ReqRespDNClient.Request m_dcHandler = new ReqRespDNClient.Request();
+            ReqRespDNClient.Request dcHandler = new ReqRespDNClient.Request();
             ReqRespDNClient.Request.rrCode iReturnCode = ReqRespDNClient.Request.rrCode.S_SUCCESS;
             if (bDebugging)
             {
                 ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Requesting STATID [MONID:{MonID}; NAME:{name}; STATID:{sResult}]");
             }
-            if (!m_dcHandler.SendRequest(RID_PS_GETSTATID, $"<MONID>{MonID}</MONID><STATNAME>{name}</STATNAME><UNIT>{unit}</UNIT>", ref sResult, ref iReturnCode, true, "PSMonScriptObj"))
+            if (!dcHandler.SendRequest(RID_PS_GETSTATID, $"<MONID>{MonID}</MONID><STATNAME>{name}</STATNAME><UNIT>{unit}</UNIT>", ref sResult, ref iReturnCode, true, "PSMonScriptObj"))
             {
                 ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Can't Retrieve STATID [MONID:{MonID}; NAME:{name}; UNIT: {unit}; STATID:{sResult}; RETURN CODE:{iReturnCode}]");
             }
@@ -371,15 +371,15 @@ namespace ValbeLia
         {
             string sData = "";
             //log the id/names into the DB for future reference.
-            ReqRespDNClient.Request m_dcHandler = new ReqRespDNClient.Request();
+            ReqRespDNClient.Request dcHandler = new ReqRespDNClient.Request();
             ReqRespDNClient.Request.rrCode iReturnCode = ReqRespDNClient.Request.rrCode.S_SUCCESS;
             if (bDebugging)
             {
                 ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Sending Data from RecordStat [MONID:{MonID}; STATID:{statID}]");
             }
-            string sResp = $"<STATID>{Convert.ToString(statID)}</STATID><VAL>{objectValue.ToString("F7")}</VAL>";
+            string sReq = $"<STATID>{Convert.ToString(statID)}</STATID><VAL>{objectValue.ToString("F7")}</VAL>";
 
-            if (!m_dcHandler.SendRequest(RID_PS_RECORDSTAT, sResp, ref sData, ref iReturnCode, true, "PSMonScriptObj"))
+            if (!dcHandler.SendRequest(RID_PS_RECORDSTAT, sReq, ref sData, ref iReturnCode, true, "PSMonScriptObj"))
             {
                 ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Failed to Send Data from RecordStat. [MONID:{MonID}; STATID:{statID}; RETURN CODE:{iReturnCode}]");
             }
@@ -396,13 +396,13 @@ namespace ValbeLia
         public string GetValue(string name)
         {
             string sData = "";
-            ReqRespDNClient.Request m_dcHandler = new ReqRespDNClient.Request();
+            ReqRespDNClient.Request dcHandler = new ReqRespDNClient.Request();
             ReqRespDNClient.Request.rrCode iReturnCode = ReqRespDNClient.Request.rrCode.S_SUCCESS;
             if (bDebugging)
             {
                 ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Getting Stored Value for GetValue. [MONID:{MonID}; NAME:{name}; DATA:{sData}]");
             }
-            if (!m_dcHandler.SendRequest(RID_PS_GETSCRIPTDATA, $"<MONID>{MonID}</MONID><NAME>{name}</NAME>", ref sData, ref iReturnCode, true, "PSMonScriptObj"))
+            if (!dcHandler.SendRequest(RID_PS_GETSCRIPTDATA, $"<MONID>{MonID}</MONID><NAME>{name}</NAME>", ref sData, ref iReturnCode, true, "PSMonScriptObj"))
             {
                 ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Failed to Get Stored Value for GetValue. [MONID:{MonID}; NAME:{name}; RETURN CODE:{iReturnCode}; DATA:{sData}]");
             }
@@ -418,7 +418,7 @@ namespace ValbeLia
         {
             string sData = "";
             ReqRespDNClient.Request.rrCode iReturnCode = ReqRespDNClient.Request.rrCode.S_SUCCESS;
-            ReqRespDNClient.Request m_dcHandler = new ReqRespDNClient.Request();
+            ReqRespDNClient.Request dcHandler = new ReqRespDNClient.Request();
             if (computerID == 0)
             {
                 computerID = (int)m_compID;
@@ -428,7 +428,7 @@ namespace ValbeLia
                 ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Setting Custom Value for CustomProp. [CID:{computerID}; NAME:{propName}; DATA:{sData}]");
             }
             string sReq = $"<TYPE>C</TYPE><ID>{computerID}</ID><NAME>{propName}</NAME><VAL>{propVal}</VAL>";
-            if (!m_dcHandler.SendRequest(RID_SET_CUSTOM_PROP, sReq, ref sData, ref iReturnCode, true, "PSMonScriptObj"))
+            if (!dcHandler.SendRequest(RID_SET_CUSTOM_PROP, sReq, ref sData, ref iReturnCode, true, "PSMonScriptObj"))
             {
                 ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Failed to Set Custom Value for CustomProp. [CID:{computerID}; NAME:{propName}; VAL:{propVal}; RETURN CODE:{iReturnCode}; DATA:{sData}]");
             }
@@ -443,7 +443,7 @@ namespace ValbeLia
         {
             string sData = "";
             ReqRespDNClient.Request.rrCode iReturnCode = ReqRespDNClient.Request.rrCode.S_SUCCESS;
-            ReqRespDNClient.Request m_dcHandler = new ReqRespDNClient.Request();
+            ReqRespDNClient.Request dcHandler = new ReqRespDNClient.Request();
             if (monitorID == 0)
             {
                 monitorID = (int)m_monID;
@@ -452,7 +452,7 @@ namespace ValbeLia
             {
                 ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Setting Status for Monitor. [MONID:{monitorID}; STATUS:{Convert.ToInt16(monStatus)}; DATA:{sData}]");
             }
-            if (!m_dcHandler.SendRequest(RID_SET_MONITOR_STATUS, $"<MID>{monitorID}</MID><STAT>{Convert.ToInt16(monStatus)}</STAT><DESC>{statusText}</DESC><CALLER>{m_monTitle}</CALLER><CALLERID>{m_monID}</CALLERID>", ref sData, ref iReturnCode, true, "PSMonScriptObj"))
+            if (!dcHandler.SendRequest(RID_SET_MONITOR_STATUS, $"<MID>{monitorID}</MID><STAT>{Convert.ToInt16(monStatus)}</STAT><DESC>{statusText}</DESC><CALLER>{m_monTitle}</CALLER><CALLERID>{m_monID}</CALLERID>", ref sData, ref iReturnCode, true, "PSMonScriptObj"))
             {
                 ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Failed to Set Status for Monitor. [MONID:{monitorID}; STATUS:{Convert.ToInt16(monStatus)}; STATUSTEXT:{statusText}; RETURN CODE:{iReturnCode}; DATA:{sData}]");
             }
@@ -466,13 +466,13 @@ namespace ValbeLia
         public string CustomProp(string name)
         {
             string sData = "";
-            ReqRespDNClient.Request m_dcHandler = new ReqRespDNClient.Request();
+            ReqRespDNClient.Request dcHandler = new ReqRespDNClient.Request();
             ReqRespDNClient.Request.rrCode iReturnCode = ReqRespDNClient.Request.rrCode.S_SUCCESS;
             if (bDebugging)
             {
                 ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Getting Custom Value for CustomProp. [MONID:{MonID}; NAME:{name}; DATA:{sData}]");
             }
-            if (!m_dcHandler.SendRequest(RID_GET_CUSTOM_PROP, $"<OID>{MonID}</OID><OT>1</OT><NAME>{name}</NAME>", ref sData, ref iReturnCode, true, "PSMonScriptObj"))
+            if (!dcHandler.SendRequest(RID_GET_CUSTOM_PROP, $"<OID>{MonID}</OID><OT>1</OT><NAME>{name}</NAME>", ref sData, ref iReturnCode, true, "PSMonScriptObj"))
             {
                 ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Failed to Get Custom Value for CustomProp. [MONID:{MonID}; NAME:{name}; RETURN CODE:{iReturnCode}; DATA:{sData}]");
             }
@@ -502,7 +502,7 @@ namespace ValbeLia
         public string InventoryValue(uint propertyID, uint computerID = 0)
         {
             string sData = "";
-            ReqRespDNClient.Request m_dcHandler = new ReqRespDNClient.Request();
+            ReqRespDNClient.Request dcHandler = new ReqRespDNClient.Request();
             ReqRespDNClient.Request.rrCode iReturnCode = ReqRespDNClient.Request.rrCode.S_SUCCESS;
             if (computerID == 0)
             {
@@ -512,7 +512,7 @@ namespace ValbeLia
             {
                 ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Getting Inventory Value. [PropID:{propertyID}; CompID:{computerID}]");
             }
-            if (!m_dcHandler.SendRequest(RID_SIMPLE_GET_PROP_FOR_SERVER, $"<PID>{propertyID}</PID><CID>{computerID}</CID>", ref sData, ref iReturnCode, true, "PSMonScriptObj"))
+            if (!dcHandler.SendRequest(RID_SIMPLE_GET_PROP_FOR_SERVER, $"<PID>{propertyID}</PID><CID>{computerID}</CID>", ref sData, ref iReturnCode, true, "PSMonScriptObj"))
             {
                 ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Failed to Get Inventory Value. [PropID:{propertyID}; CompID:{computerID}; RETURN CODE:{iReturnCode}; DATA:{sData}]");
             }
@@ -525,20 +525,28 @@ namespace ValbeLia
         #endregion
         #region RunMonitor        
         public void RunMonitor(uint monitorID)
-        {            ReqRespDNClient.Request m_dcHandler = new ReqRespDNClient.Request();            ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Starting monitor {monitorID} from script");
-            string sData = "";            ReqRespDNClient.Request.rrCode iReturnCode = ReqRespDNClient.Request.rrCode.S_SUCCESS;            if (!m_dcHandler.SendRequest(RID_RUN_MONITOR, $"<MonitorID>{monitorID}</MonitorID>", ref sData, ref iReturnCode, true, "PSMonScriptObj"))            {                ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Monitor {monitorID} failed to run.  Return code: {iReturnCode}");            }        }
+        {
+            ReqRespDNClient.Request dcHandler = new ReqRespDNClient.Request();
+            ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Starting monitor {monitorID} from script");
+            string sData = "";
+            ReqRespDNClient.Request.rrCode iReturnCode = ReqRespDNClient.Request.rrCode.S_SUCCESS;
+            if (!dcHandler.SendRequest(RID_RUN_MONITOR, $"<MonitorID>{monitorID}</MonitorID>", ref sData, ref iReturnCode, true, "PSMonScriptObj"))
+            {
+                ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Monitor {monitorID} failed to run.  Return code: {iReturnCode}");
+            }
+        }
         #endregion
         #region SendMail        
         public void SendMail(string toAddress, string fromAddress, string emailSubject, string emailBody)
         {
             string sData = "";
-            ReqRespDNClient.Request m_dcHandler = new ReqRespDNClient.Request();
+            ReqRespDNClient.Request dcHandler = new ReqRespDNClient.Request();
             ReqRespDNClient.Request.rrCode iReturnCode = ReqRespDNClient.Request.rrCode.S_SUCCESS;
             if (bDebugging)
             {
                 ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Sending Email Information. [TO:{toAddress}; FROM:{fromAddress}]");
             }
-            if (!m_dcHandler.SendRequest(RID_SEND_EMAIL, $"<TO>{toAddress}</TO><FROM>{fromAddress}</FROM><SUBJECT>{emailSubject}</SUBJECT><BODY>{emailBody}</BODY>", ref sData, ref iReturnCode, true, "PSMonScriptObj"))
+            if (!dcHandler.SendRequest(RID_SEND_EMAIL, $"<TO>{toAddress}</TO><FROM>{fromAddress}</FROM><SUBJECT>{emailSubject}</SUBJECT><BODY>{emailBody}</BODY>", ref sData, ref iReturnCode, true, "PSMonScriptObj"))
             {
                 ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Failed to Send Email Information to the service from SendMail (mon). [TO:{toAddress}; FROM:{fromAddress}; RETURN CODE:{iReturnCode.ToString()}]");
             }
@@ -553,13 +561,13 @@ namespace ValbeLia
         public void StoreValue(string name, string value)
         {
             string sData = "";
-            ReqRespDNClient.Request m_dcHandler = new ReqRespDNClient.Request();
+            ReqRespDNClient.Request dcHandler = new ReqRespDNClient.Request();
             ReqRespDNClient.Request.rrCode iReturnCode = ReqRespDNClient.Request.rrCode.S_SUCCESS;
             if (bDebugging)
             {
                 ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Sending StoreValue to Service. [MONID:{MonID}; NAME:{name}]");
             }
-            if (!m_dcHandler.SendRequest(RID_PS_STORESCRIPTDATA, $"<MONID>{MonID}</MONID><NAME>{name}</NAME><VAL>{value}</VAL> ", ref sData, ref iReturnCode, true, "PSMonScriptObj"))
+            if (!dcHandler.SendRequest(RID_PS_STORESCRIPTDATA, $"<MONID>{MonID}</MONID><NAME>{name}</NAME><VAL>{value}</VAL> ", ref sData, ref iReturnCode, true, "PSMonScriptObj"))
             {
                 ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Failed to Send StoreValue to Service. [MONID:{MonID}; NAME:{name}; RETURN CODE:{iReturnCode}]");
             }
@@ -576,14 +584,14 @@ namespace ValbeLia
         {
             string sData = "";
             MonitorStatusCodes stat = MonitorStatusCodes.msUNKNOWN;
-            ReqRespDNClient.Request m_dcHandler = new ReqRespDNClient.Request();
+            ReqRespDNClient.Request dcHandler = new ReqRespDNClient.Request();
             ReqRespDNClient.Request.rrCode iReturnCode = ReqRespDNClient.Request.rrCode.S_SUCCESS;
             ReqRespDNClient.XMLArchive arch = new ReqRespDNClient.XMLArchive(eXMLArchiveMode.xamWRITE);
             arch.WriteToArchive("OC", computerName);
             arch.WriteToArchive("OSGuess", "");
             arch.WriteToArchive("MT", monitorName);
             arch.WriteToArchive("MTy", Convert.ToString(value), "eMonitorType");
-            if (!m_dcHandler.SendRequest(RID_GET_MONITOR_STATUS, arch.GetXML(), ref sData, ref iReturnCode, true, "PSMonScriptObj"))
+            if (!dcHandler.SendRequest(RID_GET_MONITOR_STATUS, arch.GetXML(), ref sData, ref iReturnCode, true, "PSMonScriptObj"))
             {
                 ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Failed to send value to the service to save.");
             }
@@ -608,9 +616,9 @@ namespace ValbeLia
         {
             string sData = "";
             string sendMessage = $"MONITOR_SCRIPT_LOG: {value}";
-            ReqRespDNClient.Request m_dcHandler = new ReqRespDNClient.Request();
+            ReqRespDNClient.Request dcHandler = new ReqRespDNClient.Request();
             ReqRespDNClient.Request.rrCode rc = ReqRespDNClient.Request.rrCode.S_SUCCESS;
-            if (!m_dcHandler.SendRequest(RID_TO_LOG, $"<MSG>{sendMessage}</MSG>", ref sData, ref rc, true, "PSMonScriptObj"))
+            if (!dcHandler.SendRequest(RID_TO_LOG, $"<MSG>{sendMessage}</MSG>", ref sData, ref rc, true, "PSMonScriptObj"))
             {
                 ReqRespDNClient.Request.RecordErrMsg("PSMonScriptObj", $"Failed to send Monitor ToLog to Service. [MONID:{MonID}; RETURN CODE:{rc}]");
             }
@@ -646,7 +654,7 @@ namespace ValbeLia
 
         public Hashtable GetServerList(int groupID = -1, int includeChildGroups = -1)
         {
-            Hashtable monList = new Hashtable();
+            Hashtable serverList = new Hashtable();
             if (groupID == -1)
             {
                 groupID = 0;
@@ -658,13 +666,13 @@ namespace ValbeLia
             try
             {
                 APICalls ac = new APICalls();
-                monList = ac.CreateServerList(groupID, includeChildGroups, ComputerName);
+                serverList = ac.CreateServerList(groupID, includeChildGroups, ComputerName);
             }
             catch (Exception ex)
             {
-                monList.Add(ex.Message, null);
+                serverList.Add(ex.Message, null);
             }
-            return monList;
+            return serverList;
         }
     }
 }
